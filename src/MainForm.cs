@@ -102,7 +102,7 @@ internal class MainForm : Form {
     protected override void OnMouseDown(MouseEventArgs e) {
         // Clic sur la pastille = va telecharger la mise a jour
         if (e.Button == MouseButtons.Left && updateUrl != null && pillRect.Contains(e.Location)) {
-            try { Process.Start("https://cachecleaner.example/"); } catch { }
+            try { Process.Start(Program.UpdateUrl); } catch { }
             return;
         }
         // Only the top 58 pixels act as a title bar. Releasing the mouse capture and sending 0xA1
@@ -124,7 +124,7 @@ internal class MainForm : Form {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 // The changing ticks value in the query string makes every URL different, so no
                 // cached copy of version.json is returned.
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://cachecleaner.example/version.json?t=" + DateTime.UtcNow.Ticks);
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(Program.UpdateUrl + "version.json?t=" + DateTime.UtcNow.Ticks);
                 req.Timeout = 5000; req.UserAgent = "VideCacheRedM";
                 string txt;
                 using (var resp = req.GetResponse())
@@ -138,7 +138,7 @@ internal class MainForm : Form {
                 // The pill only appears when the remote version is strictly newer. Fields are set
                 // through BeginInvoke because this code runs on a background thread.
                 if (remote > local) BeginInvoke((Action)delegate {
-                    updateUrl = "https://cachecleaner.example/"; updateVersion = m.Groups[1].Value; Invalidate();
+                    updateUrl = Program.UpdateUrl; updateVersion = m.Groups[1].Value; Invalidate();
                 });
             } catch { }
         }) { IsBackground = true }.Start();
@@ -233,8 +233,11 @@ internal class MainForm : Form {
     static List<Process> RedMProcesses() {
         // Matches by name prefix, so any process whose name starts with RedM or CitizenFX counts
         // as the game.
-        return Process.GetProcesses().Where(p => p.ProcessName.StartsWith("RedM", StringComparison.OrdinalIgnoreCase) || p.ProcessName.StartsWith("CitizenFX", StringComparison.OrdinalIgnoreCase)).ToList();
+        return Process.GetProcesses().Where(p => NameOf(p).StartsWith("RedM", StringComparison.OrdinalIgnoreCase) || NameOf(p).StartsWith("CitizenFX", StringComparison.OrdinalIgnoreCase)).ToList();
     }
+    // A process that ends between the listing and this read has no name any more (Mono throws, as
+    // right after CloseRedM kills the game); it no longer runs, so it does not count.
+    static string NameOf(Process p) { try { return p.ProcessName; } catch (InvalidOperationException) { return ""; } }
 
     bool CloseRedM() {
         foreach (var p in RedMProcesses()) { try { p.Kill(); } catch { } }
