@@ -108,6 +108,15 @@ public class JobTests : IDisposable {
     }
 
     [Fact]
+    public void Window_CloseButtonCloses() {
+        // Minimizing needs a window manager, which Xvfb alone lacks: it is not checked here.
+        var f = Show();
+        Click(Get<FlatBtn>(f, "btnClose"));
+        Pump(() => f.IsDisposed, 2000);
+        Assert.True(f.IsDisposed);
+    }
+
+    [Fact]
     public void Scan_ListsTheFoldersAndProtectsGameStorage() {
         Folder(Path.Combine(data, "cache"), 1536);
         Folder(Path.Combine(data, "server-cache"), 2048);
