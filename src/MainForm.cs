@@ -68,8 +68,9 @@ internal class MainForm : Form {
     
     static Image LoadLogo() {
         try {
+            // An image from a stream needs that stream for its whole life: a copy frees it.
             using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-                return Image.FromStream(s);
+            using (var img = Image.FromStream(s)) return new Bitmap(img);
         } catch { return null; }
     }
 
